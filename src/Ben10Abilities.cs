@@ -2,7 +2,7 @@
  * Implements the casting logic behind the transformed forms' abilities. Most verbs' TryCastShot
  * checks the caster and target, then applies damage, stuns, repairs or movement, spawns effects
  * through the visual utility, and on success returns through FinalizeAbilityCast, which reapplies
- * the stored draft state. Projectile verbs make a tracked projectile, record the clicked thing as
+ * the stored draft state and starts the ability's cooldown. Projectile verbs make a tracked projectile, record the clicked thing as
  * its guaranteed target, spawn it at the caster and launch it. On impact the projectile falls back
  * to that target when nothing was hit. Dash-style abilities share DashToCell, which moves the pawn
  * by despawning and respawning it between a draft-state sync and a reapply. Most damage amounts,
@@ -175,7 +175,7 @@ namespace Belritec.Ben10
         /// <summary>
         /// Returns false without side effects when the pawn has no map or the destination is
         /// invalid, out of bounds or not standable; otherwise the pawn is teleported, not walked,
-        /// and true is returned.
+        /// the cast ability's cooldown starts and true is returned.
         /// </summary>
         public static bool DashToCell(Pawn pawn, IntVec3 destination, float dustSize, Color dustColor)
         {
@@ -203,17 +203,29 @@ namespace Belritec.Ben10
             // 1.2 stays 1.2.
             Ben10AbilityVisualUtility.SpawnStaticFleck(map, pawn.DrawPos, Ben10DefOf.Belritec_Ben10_SpeedTrail, Mathf.Clamp(dustSize, 0.7f, 1.4f));
             TransformationUtility.ReapplyStoredDraftState(pawn);
+            StartCastCooldown(pawn);
             return true;
         }
 
         /// <summary>
-        /// Success path shared by most verbs: it reapplies the stored draft state and always
-        /// reports the cast as succeeded.
+        /// Success path shared by most verbs: it reapplies the stored draft state, starts the
+        /// cast ability's cooldown and always reports the cast as succeeded.
         /// </summary>
         public static bool FinalizeAbilityCast(Pawn pawn)
         {
             TransformationUtility.ReapplyStoredDraftState(pawn);
+            StartCastCooldown(pawn);
             return true;
+        }
+
+        /// <summary>
+        /// The verbs override TryCastShot without the base call that starts the cooldown, so the
+        /// ability whose verb is casting starts its tuned cooldown here.
+        /// </summary>
+        private static void StartCastCooldown(Pawn pawn)
+        {
+            var ability = pawn?.abilities?.AllAbilitiesForReading.FirstOrDefault(a => a.verb != null && a.verb.Bursting);
+            ability?.StartCooldown(ability.def.cooldownTicksRange.RandomInRange);
         }
 
         public static bool IsXlr8Active(Pawn pawn)
@@ -543,6 +555,8 @@ namespace Belritec.Ben10
                 return false;
             }
 
+            // The map is read first, because a started merge takes the caster off it.
+            Map map = caster.Map;
             // The component decides whether the merge is allowed; an empty failure reason fails
             // the cast without any message.
             if (!component.StartMerge(caster, target, out string failureReason))
@@ -554,8 +568,8 @@ namespace Belritec.Ben10
                 return false;
             }
 
-            Ben10AbilityVisualUtility.SpawnEmpBurst(caster.Map, caster.DrawPos, 0.8f);
-            Ben10AbilityVisualUtility.SpawnEmpBurst(caster.Map, target.DrawPos, 1.05f);
+            Ben10AbilityVisualUtility.SpawnEmpBurst(map, caster.DrawPos, 0.8f);
+            Ben10AbilityVisualUtility.SpawnEmpBurst(map, target.DrawPos, 1.05f);
             Messages.Message("Upgrade merged with " + target.LabelShortCap + ".", target, MessageTypeDefOf.PositiveEvent);
             return Ben10AbilityUtility.FinalizeAbilityCast(caster);
         }

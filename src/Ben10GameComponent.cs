@@ -63,6 +63,8 @@ namespace Belritec.Ben10
             // Runs here and again before each use, because loading can leave any of these fields
             // null.
             EnsureContainers();
+            // A new or loaded game drops the Alien X statics left by the previous one.
+            AlienXUtility.MarkRuntimeStateDirty();
         }
 
         /// <summary>
@@ -687,13 +689,13 @@ namespace Belritec.Ben10
                 }
 
                 // When the transformation timer runs out, the pawn is respawned first and then
-                // reverted with its sound. When the pawn is downed, the next branch does the same
-                // but passes no playSound argument.
+                // reverted with the out-of-time sound. When the pawn is downed, the next branch does
+                // the same with the plain revert sound.
                 if (transformation.TicksRemaining <= 0)
                 {
                     activeMerges.RemoveAt(i);
                     RespawnController(state);
-                    TransformationUtility.Revert(state.Controller, playSound: true);
+                    TransformationUtility.Revert(state.Controller, timedOut: true);
                     NotifyVisualStateChanged(state.Target);
                     NotifyMergePowerStateChanged(state.Target);
                     NotifyColonistBarDirty();
@@ -724,14 +726,14 @@ namespace Belritec.Ben10
 
                 if (Find.TickManager.TicksGame % MergePulseIntervalTicks == 0)
                 {
-                    // Mech targets get a smaller pulse. Sound plays only when the tick is also a
-                    // multiple of 48, so pulses at tick 48 and 96 are heard and the pulse at tick
-                    // 72 is silent.
+                    // Mech targets get a smaller pulse. Sparks fly only when the tick is also a
+                    // multiple of 48, so pulses at tick 48 and 96 throw sparks and the pulse at
+                    // tick 72 does not.
                     Ben10AbilityVisualUtility.SpawnMergePulse(
                         state.Target.MapHeld,
                         state.Target.DrawPos,
                         state.Target is Pawn ? 0.8f : 1f,
-                        playSound: Find.TickManager.TicksGame % 48 == 0);
+                        throwSparks: Find.TickManager.TicksGame % 48 == 0);
                 }
             }
         }

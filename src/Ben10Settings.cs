@@ -336,6 +336,12 @@ public sealed class Ben10Settings : ModSettings
         }
 
         var forms = DefDatabase<FormDef>.AllDefsListForReading;
+        // Before defs load there is nothing to sync against; saved entries are kept until then.
+        if (forms == null || forms.Count == 0)
+        {
+            return;
+        }
+
         if (forms != null)
         {
             var validFormNames = new HashSet<string>(forms.Where(form => form != null && !form.IsAlienXForm).Select(form => form.defName));

@@ -371,7 +371,7 @@ namespace Belritec.Ben10
 
             foreach (var pawn in PawnsFinder.AllMapsWorldAndTemporary_Alive)
             {
-                var form = pawn.GetActiveTransformation()?.ActiveForm;
+                var form = TransformationUtility.GetActiveTransformation(pawn)?.ActiveForm;
                 if (pawn?.genes == null || form == null)
                 {
                     continue;

@@ -334,7 +334,7 @@ namespace Belritec.Ben10
         {
             // Uses the minimum of the ability's cooldown range, scaled by the settings factor.
             int baseTicks = Ben10DefOf.Belritec_Ability_CrystalWall?.cooldownTicksRange.min ?? DefaultCooldownTicks;
-            return Ben10TuningUtility.ScalePositiveTicks(baseTicks, Ben10Mod.Settings?.CrystalWallCooldownFactor ?? 1f);
+            return Ben10TuningUtility.ScalePositiveTicks(baseTicks, Ben10Mod.Settings?.CrystalWallCooldownFactor ?? 1f, true);
         }
 
         private static int GetWallMaxLength()

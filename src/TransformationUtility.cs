@@ -16,7 +16,7 @@ namespace Belritec.Ben10
 {
     public static class TransformationUtility
     {
-        public static bool HasOmnitrixBond(Pawn pawn)
+        public static bool HasOmnitrixBond(this Pawn pawn)
         {
             return pawn?.health?.hediffSet?.GetFirstHediffOfDef(Ben10DefOf.Belritec_Ben10_OmnitrixBond) != null;
         }
