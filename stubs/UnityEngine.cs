@@ -1,21 +1,19 @@
-/*
- * Stand-in for the Unity engine: the value types, maths helpers and immediate-mode GUI hooks that
- * the mod calls. Nothing is rendered; GUI calls that draw are recorded by Verse.GuiRecorder.
- */
+// Stand-in for Unity: the value types, maths helpers and immediate-mode GUI hooks that the mod
+// calls. Nothing is rendered; GUI calls that draw are recorded by Verse.GuiRecorder.
 using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public struct Vector2
+    public partial struct Vector2
     {
         public float x;
         public float y;
 
-        public Vector2(float x, float y)
+        public Vector2(float newX, float newY)
         {
-            this.x = x;
-            this.y = y;
+            x = newX;
+            y = newY;
         }
 
         public static Vector2 zero => new Vector2(0f, 0f);
@@ -37,17 +35,17 @@ namespace UnityEngine
         public override string ToString() => $"({x:F1}, {y:F1})";
     }
 
-    public struct Vector3
+    public partial struct Vector3
     {
         public float x;
         public float y;
         public float z;
 
-        public Vector3(float x, float y, float z)
+        public Vector3(float newX, float newY, float newZ)
         {
-            this.x = x;
-            this.y = y;
-            this.z = z;
+            x = newX;
+            y = newY;
+            z = newZ;
         }
 
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
@@ -78,19 +76,19 @@ namespace UnityEngine
         public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
     }
 
-    public struct Color
+    public partial struct Color
     {
         public float r;
         public float g;
         public float b;
         public float a;
 
-        public Color(float r, float g, float b, float a = 1f)
+        public Color(float red, float green, float blue, float alpha = 1f)
         {
-            this.r = r;
-            this.g = g;
-            this.b = b;
-            this.a = a;
+            r = red;
+            g = green;
+            b = blue;
+            a = alpha;
         }
 
         public static Color white => new Color(1f, 1f, 1f);
@@ -111,19 +109,19 @@ namespace UnityEngine
         public override string ToString() => $"RGBA({r:F2}, {g:F2}, {b:F2}, {a:F2})";
     }
 
-    public struct Rect
+    public partial struct Rect
     {
         public float x;
         public float y;
         public float width;
         public float height;
 
-        public Rect(float x, float y, float width, float height)
+        public Rect(float left, float top, float w, float h)
         {
-            this.x = x;
-            this.y = y;
-            this.width = width;
-            this.height = height;
+            x = left;
+            y = top;
+            width = w;
+            height = h;
         }
 
         public float xMin => x;
@@ -138,7 +136,7 @@ namespace UnityEngine
         }
     }
 
-    public static class Mathf
+    public static partial class Mathf
     {
         public const float PI = (float)Math.PI;
 
@@ -152,6 +150,7 @@ namespace UnityEngine
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
+        public static float Round(float f) => (float)Math.Round(f, MidpointRounding.ToEven);
         public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static float Sin(float f) => (float)Math.Sin(f);
@@ -166,7 +165,7 @@ namespace UnityEngine
         }
     }
 
-    public static class Time
+    public static partial class Time
     {
         private static readonly System.Diagnostics.Stopwatch Clock = System.Diagnostics.Stopwatch.StartNew();
 
@@ -178,31 +177,31 @@ namespace UnityEngine
         public static float realtimeSinceStartup => (float)Clock.Elapsed.TotalSeconds + Offset;
     }
 
-    public class Object
+    public partial class Object
     {
         public string name;
 
         public static implicit operator bool(Object obj) => obj != null;
     }
 
-    public class Texture : Object
+    public partial class Texture : Object
     {
     }
 
     /// <summary>
     /// A texture known only by the file it was found at; nothing is decoded.
     /// </summary>
-    public class Texture2D : Texture
+    public partial class Texture2D : Texture
     {
-        public Texture2D(string name)
+        public Texture2D(string textureName)
         {
-            this.name = name;
+            name = textureName;
         }
 
         public override string ToString() => name;
     }
 
-    public class Shader : Object
+    public partial class Shader : Object
     {
     }
 
@@ -243,7 +242,7 @@ namespace UnityEngine
     /// <summary>
     /// The GUI event being handled. The host sets Event.current before each GUI pass.
     /// </summary>
-    public class Event
+    public partial class Event
     {
         public static Event current = new Event();
 
@@ -259,7 +258,7 @@ namespace UnityEngine
         }
     }
 
-    public static class GUI
+    public static partial class GUI
     {
         public static Color color = Color.white;
 
@@ -283,6 +282,14 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>
+        /// Drops any groups left open by a GUI pass that threw.
+        /// </summary>
+        public static void ResetGroups()
+        {
+            Groups.Clear();
+        }
+
         public static void BeginGroup(Rect position)
         {
             Groups.Push(new Vector2(position.x, position.y));
@@ -297,7 +304,7 @@ namespace UnityEngine
 
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend)
         {
-            Verse.GuiRecorder.Record("texture", image?.name, position);
+            Verse.GuiRecorder.RecordTexture(image, position);
         }
     }
 }
