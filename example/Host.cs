@@ -87,7 +87,7 @@ namespace Belritec.Ben10.Example
                     Print(w[1] + " holds " + w[2]);
                     break;
                 case "use":
-                    Print(StandInHost.UseItem(Pawn(w[1]), Thing(w[2])));
+                    UseItem(Pawn(w[1]), Thing(w[2]));
                     break;
                 case "draft":
                     Pawn(w[1]).drafter.Drafted = w[2] == "on";
@@ -127,7 +127,7 @@ namespace Belritec.Ben10.Example
                     Show(Thing(w[1]));
                     break;
                 case "goto":
-                    Print(StandInHost.WalkTo(Pawn(w[1]), Cell(w[2])));
+                    WalkTo(Pawn(w[1]), Cell(w[2]));
                     break;
                 case "tick":
                     int ticks = w.Length > 1 ? int.Parse(w[1]) : 1;
@@ -142,12 +142,12 @@ namespace Belritec.Ben10.Example
                     Show(Thing(w[1]));
                     break;
                 case "map":
-                    Map.DescribeCells().ForEach(Print);
+                    Map.listerThings.AllThings.ForEach(t => Print(t.Position + " " + t.LabelShort + " (" + t.def.defName + ")"));
                     break;
                 case "colonists":
                     Print("free colonists: " + PawnsFinder.AllMaps_FreeColonists.Count() + ", on map: " + Map.mapPawns.FreeColonistsSpawnedOrInPlayerEjectablePodsCount);
                     Current.Game.gameEnder.CheckOrUpdateGameOver();
-                    Print("game over: " + Current.Game.gameEnder.gameEnding);
+                    Print("game over: " + Current.Game.gameEnder.GameEnding);
                     break;
                 case "architect":
                     GuiHost.VisibleBuildDesignators().ForEach(d => Print(d.Label));
@@ -176,7 +176,7 @@ namespace Belritec.Ben10.Example
             {
                 pawn.Name = new NameSingle(w[2]);
             }
-            else if (def.CanHaveFaction)
+            else if (def.category == ThingCategory.Building)
             {
                 thing.SetFaction(faction);
             }
@@ -184,6 +184,38 @@ namespace Belritec.Ben10.Example
             GenSpawn.Spawn(thing, Cell(w[3]), Map);
             named[w[2]] = thing;
             Print("spawned " + w[2] + " (" + def.defName + ") at " + thing.Position);
+        }
+
+        /// <summary>
+        /// The game's "use" menu entry: refused with the item's reason, or the pawn goes and uses it.
+        /// </summary>
+        private static void UseItem(Pawn pawn, Thing item)
+        {
+            CompUsable usable = item.TryGetComp<CompUsable>() ?? throw new ArgumentException(item.LabelShort + " cannot be used");
+            AcceptanceReport report = usable.CanBeUsedBy(pawn);
+            if (!report.Accepted)
+            {
+                Print("refused: " + report.Reason);
+                return;
+            }
+
+            pawn.jobs.TryTakeOrderedJob(Verse.AI.JobMaker.MakeJob(usable.Props.useJob, item), Verse.AI.JobTag.Misc);
+            Print(pawn.LabelShort + " goes to use " + item.LabelShort);
+        }
+
+        /// <summary>
+        /// The game's move order: taken only when the cell can be reached.
+        /// </summary>
+        private void WalkTo(Pawn pawn, IntVec3 cell)
+        {
+            if (!Map.reachability.CanReach(pawn.Position, cell, Verse.AI.PathEndMode.OnCell, TraverseParms.For(pawn)))
+            {
+                Print(pawn.LabelShort + " cannot reach " + cell);
+                return;
+            }
+
+            pawn.jobs.TryTakeOrderedJob(Verse.AI.JobMaker.MakeJob(JobDefOf.Goto, cell), Verse.AI.JobTag.Misc);
+            Print(pawn.LabelShort + " walks to " + cell);
         }
 
         private void Load(string file)

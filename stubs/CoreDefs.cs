@@ -71,7 +71,7 @@ namespace Verse
 
         public override void ResolveReferences()
         {
-            if (category == ThingCategory.Projectile || category == ThingCategory.Ethereal || category == ThingCategory.Mote)
+            if (category == ThingCategory.Projectile || category == ThingCategory.Ethereal || category == ThingCategory.Mote || category == ThingCategory.Pawn)
             {
                 useHitPoints = false;
             }
