@@ -2,6 +2,7 @@
 // lets a host hand a click, a slider value, a double-click, a scroll or a right click to a row.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Globalization;
 using UnityEngine;
 
@@ -132,7 +133,8 @@ namespace Verse
                         continue;
                     }
 
-                    GuiRow target = row.Interactive ? row : InteractiveAt(rows, row.rect);
+                    // A label also names the first slider drawn after it (a heading above its slider).
+                    GuiRow target = row.Interactive ? row : InteractiveAt(rows, row.rect) ?? (slidersOnly ? rows.Skip(rows.IndexOf(row)).FirstOrDefault(r => r.kind == "slider") : null);
                     if (target != null && (!slidersOnly || target.kind == "slider"))
                     {
                         return target;
