@@ -50,7 +50,7 @@ namespace Verse
         }
 
         /// <summary>
-        /// Queues a new value for the slider named by this label.
+        /// Queues a new value for the slider named by this label, or sets the checkbox named by it (0 off, else on).
         /// </summary>
         public static bool SetValue(string label, float value)
         {
@@ -58,9 +58,22 @@ namespace Verse
             if (row != null)
             {
                 GuiRecorder.QueueMouseDown(row.rect.center, 0, 1, value);
+                return true;
             }
 
-            return row != null;
+            // A checkbox is set by clicking it when its state differs from the wanted one.
+            GuiRow box = FindTopRow(label, false);
+            if (box?.kind != "checkbox")
+            {
+                return false;
+            }
+
+            if ((box.value == "on") != (value != 0f))
+            {
+                GuiRecorder.QueueMouseDown(box.rect.center, 0, 1);
+            }
+
+            return true;
         }
 
         /// <summary>

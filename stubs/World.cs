@@ -742,9 +742,13 @@ namespace Verse
         }
 
         public List<Pawn> AllPawnsSpawned => pawnsSpawned;
-        public List<Pawn> AllPawns => pawnsSpawned.ToList();
         public List<Pawn> FreeColonistsSpawned => pawnsSpawned.Where(p => p.IsFreeColonist).ToList();
-        public List<Pawn> FreeColonists => FreeColonistsSpawned;
+        public List<Pawn> FreeColonists => AllPawns.Where(p => p.IsFreeColonist).ToList();
+
+        /// <summary>
+        /// The spawned pawns and those held by things on the map (a flyer, a corpse).
+        /// </summary>
+        public List<Pawn> AllPawns => pawnsSpawned.Concat(map.listerThings.AllThings.OfType<IThingHolder>().Where(h => !(h is Pawn)).SelectMany(h => h.GetDirectlyHeldThings().AllThings).OfType<Pawn>()).ToList();
 
         public void RegisterPawn(Pawn p)
         {
@@ -867,6 +871,7 @@ namespace Verse
 
     public partial class DamageDef
     {
+        public float stunTicksPerDamage = 30f;
         private DamageWorker worker;
 
         public DamageWorker Worker
@@ -925,7 +930,7 @@ namespace Verse
     }
 
     /// <summary>
-    /// Stuns a pawn for a tick count from the damage amount; harms nothing.
+    /// Stuns a pawn for a tick count from the damage amount (the def's ticks per point); harms nothing.
     /// </summary>
     public partial class DamageWorker_Stun : DamageWorker
     {
@@ -934,7 +939,7 @@ namespace Verse
             var result = new DamageResult();
             if (victim is Pawn pawn && pawn.stances != null)
             {
-                pawn.stances.stunner.StunFor(Mathf.RoundToInt(dinfo.Amount * 30f), dinfo.Instigator);
+                pawn.stances.stunner.StunFor(Mathf.RoundToInt(dinfo.Amount * def.stunTicksPerDamage), dinfo.Instigator);
                 result.stunned = true;
             }
             return result;
@@ -1138,7 +1143,7 @@ namespace RimWorld
         public static List<Pawn> AllMaps_FreeColonists
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get => AllMaps_Spawned.Where(p => p.IsFreeColonist).ToList();
+            get => Find.Maps.SelectMany(m => m.mapPawns.FreeColonists).ToList();
         }
 
         public static List<Pawn> AllMapsCaravansAndTravellingTransporters_Alive_FreeColonists

@@ -35,7 +35,7 @@ namespace Belritec.Ben10.Tests
         public List<string> TransformInto(string pawn, string form)
         {
             var output = Run("click " + pawn + " \"Open Omnitrix\"", "window");
-            for (int i = 0; i < 12 && !output.Contains("label: Transform into " + form); i++)
+            for (int i = 0; i < 12 && !output.Any(row => row.EndsWith(": Transform into " + form)); i++)
             {
                 output = Run("press UI/OmnitrixSelector/ArrowRight", "window");
             }
