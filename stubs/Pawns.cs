@@ -252,8 +252,14 @@ namespace Verse
             Scribe_Deep.Look(ref abilities, "abilities", this);
             Scribe_Deep.Look(ref genes, "genes", this);
             Scribe_Deep.Look(ref drafter, "drafter", this);
-            Scribe_Deep.Look(ref health, "health", this);
+            Scribe_Deep.Look(ref health, "healthTracker", this);
             Scribe_Deep.Look(ref stances, "stances", this);
+            List<Apparel> worn = apparel.WornApparel.ToList();
+            Scribe_Collections.Look(ref worn, "apparel", LookMode.Deep);
+            if (Scribe.mode == LoadSaveMode.LoadingVars)
+            {
+                worn?.ForEach(apparel.Wear);
+            }
         }
     }
 

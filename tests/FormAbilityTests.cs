@@ -16,6 +16,8 @@ namespace Belritec.Ben10.Tests
             return game;
         }
 
+        private static int Cooldown(Scenario game, string ability) => game.Named<Pawn>("Ben").abilities.AllAbilitiesForReading.Single(a => a.def.defName == "Belritec_Ability_" + ability).CooldownTicksRemaining;
+
         private static bool Hurt(Scenario game, string name) => game.Named<Pawn>(name).health.hediffSet.hediffs.OfType<Hediff_Injury>().Any();
 
         [Fact]
@@ -25,6 +27,7 @@ namespace Belritec.Ben10.Tests
             game.Run("spawn Mech_Lancer Mech 13,10 hostile", "spawn Human Gwen 11,11", "click Ben \"Quad clap\"", "target Mech", "tick 40");
             Assert.True(Hurt(game, "Mech") && game.Named<Pawn>("Mech").stances.stunner.Stunned);
             Assert.False(Hurt(game, "Gwen"));
+            Assert.True(Cooldown(game, "QuadClap") > 0);
 
             game.Run("spawn Mech_Lancer Mech2 23,10 hostile", "draft Ben on", "tick 900", "click Ben \"Titan leap\"", "target 22,10", "tick 35");
             Assert.False(game.Named<Pawn>("Ben").Spawned);
@@ -49,6 +52,7 @@ namespace Belritec.Ben10.Tests
             var game = Transformed("Heatblast");
             var output = game.Run("spawn Mech_Lancer Mech 16,10 hostile", "click Ben Firebolt", "target Mech", "tick 60");
             Assert.Contains(output, r => r.StartsWith("Mech takes") && r.Contains("flame"));
+            Assert.True(Cooldown(game, "HeatblastFirebolt") > 0);
             output = game.Run("spawn Human Raider 12,10 hostile", "click Ben \"Flame cone\"", "target Raider", "tick 40");
             Assert.Contains(output, r => r.StartsWith("Raider takes") && r.Contains("flame"));
             Assert.Contains(output, r => r.StartsWith("fire at (12, 0, 10)"));
@@ -58,8 +62,11 @@ namespace Belritec.Ben10.Tests
         public void DiamondheadShootsShardsAndRaisesATimedWall()
         {
             var game = Transformed("Diamondhead");
-            var output = game.Run("spawn Mech_Lancer Mech 16,10 hostile", "click Ben \"Crystal shard\"", "target Mech", "tick 60");
+            game.Run("spawn Mech_Lancer Mech 16,10 hostile", "click Ben \"Crystal shard\"", "target Mech", "tick 60");
             Assert.True(Hurt(game, "Mech"));
+            Assert.True(Cooldown(game, "CrystalShard") > 0);
+
+            var output = game.Run("tick 400");
 
             output = game.Run("spawn Wall Block 12,15", "click Ben \"Crystal wall\"", "target 12,12", "target 12,19");
             var walls = game.Host.Map.listerThings.AllThings.Where(t => t.def.defName == "Belritec_Ben10_CrystalWall").ToList();
@@ -78,8 +85,12 @@ namespace Belritec.Ben10.Tests
         public void Xlr8DashesAndBlitzes()
         {
             var game = Transformed("XLR8");
+            game.Run("spawn Wall W 12,10", "click Ben \"Speed dash\"", "target 12,10", "tick 90");
+            Assert.Equal(new IntVec3(10, 0, 10), game.Named<Pawn>("Ben").Position);
+            Assert.Equal(0, Cooldown(game, "XLR8Dash"));
             game.Run("click Ben \"Speed dash\"", "target 18,10", "tick 90");
             Assert.Equal(new IntVec3(18, 0, 10), game.Named<Pawn>("Ben").Position);
+            Assert.True(Cooldown(game, "XLR8Dash") > 0);
             game.Run("spawn Human Raider 25,12 hostile", "click Ben \"Blitz strike\"", "target Raider", "tick 90");
             Assert.True(game.Named<Pawn>("Ben").Position.DistanceTo(new IntVec3(25, 0, 12)) < 1.5f);
             Assert.True(Hurt(game, "Raider"));
@@ -91,6 +102,7 @@ namespace Belritec.Ben10.Tests
             var game = Transformed("Grey Matter");
             game.Run("spawn Mech_Lancer Ally 11,10 player", "damage Ally Blunt 20", "click Ben \"Instant fix\"", "target Ally", "tick 90");
             Assert.True(game.Named<Pawn>("Ally").health.hediffSet.TotalInjurySeverity < 20f);
+            Assert.True(Cooldown(game, "GreyMatterInstantFix") > 0);
             var output = game.Run("spawn Mech_Lancer Mech 11,11 hostile", "click Ben Override", "target Mech", "tick 90");
             Assert.True(game.Named<Pawn>("Mech").stances.stunner.Stunned);
         }
@@ -104,6 +116,7 @@ namespace Belritec.Ben10.Tests
             Assert.True(game.Named<Pawn>("Ben").Position.DistanceTo(new IntVec3(14, 0, 10)) < 1.5f);
             game.Run("click Ben \"Feral roar\"", "target Ben", "tick 90");
             Assert.Equal("PanicFlee", game.Named<Pawn>("Raider").MentalStateDef?.defName);
+            Assert.True(Cooldown(game, "WildmuttFeralRoar") > 0);
         }
 
         [Fact]
@@ -114,6 +127,7 @@ namespace Belritec.Ben10.Tests
             Assert.True(Hurt(game, "Raider") && game.Named<Pawn>("Raider").stances.stunner.Stunned);
             game.Run("click Ben \"Wing dash\"", "target 10,18", "tick 90");
             Assert.Equal(new IntVec3(10, 0, 18), game.Named<Pawn>("Ben").Position);
+            Assert.True(Cooldown(game, "StinkflyWingDash") > 0);
         }
 
         [Fact]
@@ -124,6 +138,7 @@ namespace Belritec.Ben10.Tests
             Assert.True(Hurt(game, "Raider"));
             game.Run("click Ben \"Water rush\"", "target 17,10", "tick 90");
             Assert.Equal(new IntVec3(17, 0, 10), game.Named<Pawn>("Ben").Position);
+            Assert.True(Cooldown(game, "RipjawsWaterRush") > 0);
         }
     }
 }

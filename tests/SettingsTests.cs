@@ -40,10 +40,11 @@ namespace Belritec.Ben10.Tests
         {
             var game = new Scenario();
             var fourArms = DefDatabase<FormDef>.GetNamed("Belritec_Form_FourArms");
-            game.Run("settings", "press \"Show Four Arms tuning\"", "window", "set \"Four Arms strength multiplier\" 2.5", "window", "close");
+            game.Run("settings", "press \"Show Four Arms tuning\"", "window", "set \"Four Arms strength multiplier\" 2.5", "set \"Quad clap cooldown multiplier\" 0.5", "window", "close");
 
             var restarted = new Ben10Mod(StandInHost.Mods.OfType<Ben10Mod>().First().Content);
             Assert.Equal(2.5f, Ben10Mod.Settings.GetFormTuning(fourArms).strengthMultiplier, 2);
+            Assert.Equal(0.5f, Ben10Mod.Settings.GetAbilityTuning(QuadClap).cooldownMultiplier, 2);
 
             game.Run("settings", "press \"Reset all Ben 10 settings to defaults\"", "window", "close");
         }
