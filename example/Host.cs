@@ -168,7 +168,7 @@ namespace Belritec.Ben10.Example
         private void Spawn(string[] w)
         {
             ThingDef def = DefDatabase<ThingDef>.GetNamed(w[1]);
-            Faction faction = w.Length > 4 && w[4] == "hostile" ? Find.FactionManager.AllFactions.First(f => f.HostileTo(Faction.OfPlayer)) : Faction.OfPlayer;
+            Faction faction = w.Length > 4 && w[4] == "hostile" ? Find.FactionManager.AllFactions.First(f => f.HostileTo(Faction.OfPlayer) && f.def.humanlikeFaction != (def.race?.IsMechanoid == true)) : Faction.OfPlayer;
             Thing thing = def.race != null
                 ? PawnGenerator.GeneratePawn(DefDatabase<PawnKindDef>.AllDefs.First(k => k.race == def), faction)
                 : ThingMaker.MakeThing(def);

@@ -228,7 +228,7 @@ namespace Verse
         {
             string text = base.GetInspectString();
             string state = Dead ? "Dead" : Downed ? "Downed" : stances.stunner.Stunned ? "Stunned" : InMentalState ? MentalStateDef.LabelCap.ToString() : jobs.curJob?.def.reportString;
-            return text.NullOrEmpty() ? state : text + "\n" + state;
+            return text.NullOrEmpty() || state == null ? text + state : text + "\n" + state;
         }
 
         public ThingOwner GetDirectlyHeldThings() => inventory.innerContainer;
