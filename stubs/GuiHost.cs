@@ -54,26 +54,25 @@ namespace Verse
         /// </summary>
         public static bool SetValue(string label, float value)
         {
+            // A checkbox is set by clicking it when its state differs from the wanted one.
+            GuiRow box = FindTopRow(label, false);
+            if (box?.kind == "checkbox")
+            {
+                if ((box.value == "on") != (value != 0f))
+                {
+                    GuiRecorder.QueueMouseDown(box.rect.center, 0, 1);
+                }
+
+                return true;
+            }
+
             GuiRow row = FindTopRow(label, true);
             if (row != null)
             {
                 GuiRecorder.QueueMouseDown(row.rect.center, 0, 1, value);
-                return true;
             }
 
-            // A checkbox is set by clicking it when its state differs from the wanted one.
-            GuiRow box = FindTopRow(label, false);
-            if (box?.kind != "checkbox")
-            {
-                return false;
-            }
-
-            if ((box.value == "on") != (value != 0f))
-            {
-                GuiRecorder.QueueMouseDown(box.rect.center, 0, 1);
-            }
-
-            return true;
+            return row != null;
         }
 
         /// <summary>

@@ -15,7 +15,7 @@ namespace Belritec.Ben10.Tests
         public void WindowDrawsEverySectionAndSlidersReachDefsAndReset()
         {
             var game = new Scenario();
-            var rows = game.Run("settings", "press \"Show individual sound sliders\"", "window", "press \"Show Diamondhead tuning\"", "window", "press \"Show Upgrade tuning\"", "window");
+            var rows = game.Run("settings", "press \"Reset all Ben 10 settings to defaults\"", "window", "press \"Show individual sound sliders\"", "window", "press \"Show Diamondhead tuning\"", "window", "press \"Show Upgrade tuning\"", "window");
             foreach (string section in new[] { "Audio", "Core Transformation", "Global Ability Tuning", "Visual Size Overrides", "Alien-Specific Tuning" })
             {
                 Assert.Contains("label: " + section, rows);
@@ -40,7 +40,7 @@ namespace Belritec.Ben10.Tests
         {
             var game = new Scenario();
             var fourArms = DefDatabase<FormDef>.GetNamed("Belritec_Form_FourArms");
-            game.Run("settings", "press \"Show Four Arms tuning\"", "window", "set \"Four Arms strength multiplier\" 2.5", "set \"Quad clap cooldown multiplier\" 0.5", "window", "close");
+            game.Run("settings", "press \"Show Four Arms tuning\"", "window", "set \"Four Arms strength multiplier\" 2.5", "window", "set \"Quad clap cooldown multiplier\" 0.5", "window", "close");
 
             var restarted = new Ben10Mod(StandInHost.Mods.OfType<Ben10Mod>().First().Content);
             Assert.Equal(2.5f, Ben10Mod.Settings.GetFormTuning(fourArms).strengthMultiplier, 2);
