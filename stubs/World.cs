@@ -630,8 +630,6 @@ namespace Verse
     /// </summary>
     public partial class Map : IExposable, ILoadReferenceable
     {
-        private static int nextMapId;
-
         public int uniqueID = -1;
         public CellIndices cellIndices;
         public ThingGrid thingGrid;
@@ -650,7 +648,7 @@ namespace Verse
 
         public Map(int size)
         {
-            uniqueID = nextMapId++;
+            uniqueID = Find.Maps.Count > 0 ? Find.Maps.Max(m => m.uniqueID) + 1 : 0;
             this.size = new IntVec3(size, 1, size);
             ConstructComponents();
         }
@@ -715,7 +713,6 @@ namespace Verse
             }
             if (Scribe.mode == LoadSaveMode.LoadingVars)
             {
-                nextMapId = Math.Max(nextMapId, uniqueID + 1);
                 ConstructComponents();
             }
         }

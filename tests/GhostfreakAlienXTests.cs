@@ -24,6 +24,7 @@ namespace Belritec.Ben10.Tests
             Assert.Contains("Ben walks to (15, 0, 10)", output);
             Assert.Equal(new IntVec3(15, 0, 10), game.Named<Pawn>("Ben").Position);
             Assert.DoesNotContain(output, r => r.StartsWith("Spike trap springs"));
+            Assert.Contains("Gwen cannot reach (10, 0, 10)", game.Run("spawn Human Gwen 20,20", "goto Gwen 10,10"));
         }
 
         [Fact]
@@ -68,7 +69,11 @@ namespace Belritec.Ben10.Tests
             Assert.True(DebugSettings.godMode);
             game.Run("click Ben \"Create Mode On\"");
             Assert.False(DebugSettings.godMode);
-            game.Run("settings", "set ???? 0", "window", "close");
+
+            game.Run("click Ben \"Time Off\"", "settings", "set ???? 0", "window", "close");
+            var next = new Scenario();
+            next.Run("spawn Human Gwen 5,5", "goto Gwen 8,5", "tick 200");
+            Assert.Equal(new IntVec3(8, 0, 5), next.Named<Pawn>("Gwen").Position);
         }
     }
 }
