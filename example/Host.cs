@@ -251,7 +251,7 @@ namespace Belritec.Ben10.Example
 
                 pawn.abilities?.AllAbilitiesForReading.ForEach(a => Print("  ability " + a.def.defName + " cooldown " + a.CooldownTicksRemaining));
                 Print("  weapon " + (pawn.equipment?.Primary?.def.defName ?? "none") + ", drafted " + (pawn.drafter?.Drafted ?? false));
-                Print("  move speed " + pawn.GetStatValue(StatDefOf.MoveSpeed));
+                Print("  move speed " + Stat(pawn, StatDefOf.MoveSpeed) + ", melee damage x" + Stat(pawn, StatDefOf.MeleeDamageFactor) + ", incoming damage x" + Stat(pawn, StatDefOf.IncomingDamageFactor));
                 GuiHost.RenderPawn(pawn).ForEach(r => Print("  draw " + r));
             }
 
@@ -260,6 +260,11 @@ namespace Belritec.Ben10.Example
             {
                 Print("  " + inspect.Replace("\n", "\n  "));
             }
+        }
+
+        private static string Stat(Thing thing, StatDef stat)
+        {
+            return thing.GetStatValue(stat).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
         }
 
         private static IEnumerable<Mod> LoadedModHandles => StandInHost.Mods;

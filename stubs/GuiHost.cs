@@ -139,6 +139,10 @@ namespace Verse
             foreach (Gizmo gizmo in GizmosOf(thing))
             {
                 lines.Add(gizmo is Command command ? command.Describe() : gizmo.GetType().Name);
+                if (gizmo is Command described && !string.IsNullOrEmpty(described.Desc))
+                {
+                    lines.Add("  " + described.Desc.Replace("\n\n", " ").Replace("\n", " "));
+                }
             }
 
             return lines;
