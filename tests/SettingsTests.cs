@@ -31,8 +31,18 @@ namespace Belritec.Ben10.Tests
             game.Run("set \"Global ability cooldown multiplier\" reset", "window");
             Assert.Equal(900, QuadClap.cooldownTicksRange.min);
 
+            var gene = DefDatabase<GeneDef>.GetNamed("Belritec_Gene_FourArms");
+            game.Run("press \"Show Four Arms tuning\"", "window", "set \"Four Arms strength multiplier\" 2", "window", "set \"Four Arms strength multiplier\" 2", "window");
+            Assert.Equal(3.6f, gene.statFactors.GetStatValueFromList(StatDefOf.MeleeDamageFactor, 1f), 3);
+
+            var transformSound = DefDatabase<SoundDef>.GetNamed("Belritec_Ben10_Transform").subSounds[0];
+            game.Run("set \"Master Ben 10 sound volume\" 0.5", "window");
+            Assert.Equal(25f, transformSound.volumeRange.max, 3);
+
             game.Run("set \"Ability damage multiplier\" 3", "window", "press \"Reset all Ben 10 settings to defaults\"", "window", "close");
             Assert.Equal(1f, Ben10Mod.Settings.AbilityDamageFactor);
+            Assert.Equal(50f, transformSound.volumeRange.max, 3);
+            Assert.Equal(1.8f, gene.statFactors.GetStatValueFromList(StatDefOf.MeleeDamageFactor, 1f), 3);
         }
 
         [Fact]
