@@ -239,7 +239,7 @@ namespace Belritec.Ben10.Example
 
         private void Show(Thing thing)
         {
-            Print(thing.LabelCap + " at " + thing.Position + ", faction " + (thing.Faction?.Name ?? "none") + ", hit points " + thing.HitPoints + (thing.Destroyed ? ", destroyed" : string.Empty));
+            Print(thing.LabelCap + " at " + thing.Position + ", faction " + (thing.Faction?.Name ?? "none") + (thing.def.useHitPoints ? ", hit points " + thing.HitPoints : string.Empty) + (thing.Destroyed ? ", destroyed" : string.Empty));
             if (thing is Pawn pawn)
             {
                 Print("  dead " + pawn.Dead + ", downed " + pawn.Downed + ", stunned " + (pawn.stances?.stunner?.Stunned ?? false) + ", mental state " + (pawn.MentalStateDef?.defName ?? "none"));
