@@ -138,10 +138,16 @@ namespace Verse
             var lines = new List<string>();
             foreach (Gizmo gizmo in GizmosOf(thing))
             {
-                lines.Add(gizmo is Command command ? command.Describe() : gizmo.GetType().Name);
-                if (gizmo is Command described && !string.IsNullOrEmpty(described.Desc))
+                if (!(gizmo is Command command))
                 {
-                    lines.Add("  " + described.Desc.Replace("\n\n", " ").Replace("\n", " "));
+                    lines.Add(gizmo.GetType().Name);
+                    continue;
+                }
+
+                lines.Add(command.Describe());
+                if (!string.IsNullOrEmpty(command.Desc))
+                {
+                    lines.Add("  " + command.Desc.Replace("\n\n", " ").Replace("\n", " "));
                 }
             }
 

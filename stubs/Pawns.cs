@@ -164,16 +164,6 @@ namespace Verse
             }
         }
 
-        public override void Destroy(DestroyMode mode = DestroyMode.Vanish)
-        {
-            if (mode == DestroyMode.KillFinalize && !Dead)
-            {
-                Kill();
-                return;
-            }
-            base.Destroy(mode);
-        }
-
         public bool TryStartAttack(LocalTargetInfo targ)
         {
             Verb verb = TryGetAttackVerb(targ.Thing);
@@ -200,7 +190,7 @@ namespace Verse
             {
                 yield return gizmo;
             }
-            if (!IsColonistPlayerControlled && !(Faction == Faction.OfPlayer && Spawned))
+            if (Faction != Faction.OfPlayer || !Spawned)
             {
                 yield break;
             }
@@ -330,7 +320,6 @@ namespace RimWorld
 
         public ThingWithComps Primary => equipment.InnerListForReading.FirstOrDefault();
         public ThingWithComps PrimaryEq => Primary;
-        public List<ThingWithComps> AllEquipmentListForReading => equipment.InnerListForReading;
         public IThingHolder ParentHolder => pawn;
 
         public ThingOwner GetDirectlyHeldThings() => equipment;
@@ -517,7 +506,6 @@ namespace RimWorld
         }
 
         public bool Stunned => stunTicksLeft > 0;
-        public int StunTicksLeft => stunTicksLeft;
 
         public void StunFor(int ticks, Thing instigator, bool addBattleLog = true, bool showMote = true, bool disableRotation = false)
         {

@@ -187,7 +187,6 @@ namespace RimWorld
 
         public int CooldownTicksRemaining => cooldownTicks;
         public bool OnCooldown => cooldownTicks > 0;
-        public bool Casting => warmupTicksLeft >= 0;
 
         private void MakeVerb()
         {

@@ -301,8 +301,6 @@ namespace Verse
 
         public Hediff GetFirstHediffOfDef(HediffDef def, bool mustBeVisible = false) => hediffs.FirstOrDefault(h => h.def == def);
 
-        public bool HasHediff(HediffDef def, bool mustBeVisible = false) => GetFirstHediffOfDef(def) != null;
-
         /// <summary>
         /// The set keeps no cache in the stand-in; its sums are read fresh each time.
         /// </summary>
@@ -334,7 +332,6 @@ namespace Verse
         public bool Dead => healthState == PawnHealthState.Dead;
         public bool Downed => healthState == PawnHealthState.Down;
         public float MaxHealth => 100f * pawn.RaceProps.baseHealthScale * pawn.RaceProps.baseBodySize;
-        public float SummaryHealthPercent => Mathf.Clamp01(1f - hediffSet.TotalInjurySeverity / MaxHealth);
 
         public void AddHediff(Hediff hediff, BodyPartRecord part = null, DamageInfo? dinfo = null, DamageWorker.DamageResult result = null)
         {
@@ -560,10 +557,7 @@ namespace RimWorld
         public List<Gene> Endogenes => endogenes;
         public List<Gene> Xenogenes => xenogenes;
         public XenotypeDef Xenotype => xenotype;
-        public string XenotypeLabel => xenotypeName ?? xenotype?.label ?? "none";
         public List<Gene> GenesListForReading => cachedGenes ??= endogenes.Concat(xenogenes).ToList();
-
-        public bool HasActiveGene(GeneDef geneDef) => GenesListForReading.Any(g => g.def == geneDef);
 
         public void SetXenotype(XenotypeDef newXenotype)
         {
@@ -581,14 +575,6 @@ namespace RimWorld
             (xenogene ? xenogenes : endogenes).Add(gene);
             Notify_GenesChanged(geneDef);
             return gene;
-        }
-
-        public void RemoveGene(Gene gene)
-        {
-            if (endogenes.Remove(gene) || xenogenes.Remove(gene))
-            {
-                Notify_GenesChanged(gene.def);
-            }
         }
 
         public void ClearXenogenes()

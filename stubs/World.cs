@@ -16,9 +16,6 @@ namespace Verse
 
     public partial struct Rot4
     {
-        public byte AsByte;
-
-        public static Rot4 North => new Rot4();
     }
 
     public partial class Thing : IExposable, ILoadReferenceable
@@ -87,6 +84,8 @@ namespace Verse
             get => def.graphicData?.colorTwo ?? Color.white;
         }
 
+        private bool ChangesPathCosts => def.passability == Traversability.Impassable || def.category == ThingCategory.Building;
+
         private Thing HeldBy()
         {
             IThingHolder holder = ParentHolder;
@@ -131,7 +130,7 @@ namespace Verse
             mapInt = map;
             map.thingGrid.Register(this);
             map.listerThings.Add(this);
-            if (def.passability == Traversability.Impassable || def.category == ThingCategory.Building)
+            if (ChangesPathCosts)
             {
                 map.pathing.RecalculatePerceivedPathCostAt(positionInt);
             }
@@ -143,7 +142,7 @@ namespace Verse
             map.thingGrid.Deregister(this);
             map.listerThings.Remove(this);
             mapInt = null;
-            if (def.passability == Traversability.Impassable || def.category == ThingCategory.Building)
+            if (ChangesPathCosts)
             {
                 map.pathing.RecalculatePerceivedPathCostAt(positionInt);
             }
@@ -416,7 +415,6 @@ namespace Verse
         }
 
         public static IntVec3 Invalid => new IntVec3(-1000, -1000, -1000);
-        public static IntVec3 Zero => new IntVec3(0, 0, 0);
 
         public bool IsValid => y >= 0;
         public int LengthHorizontalSquared => x * x + z * z;
@@ -440,12 +438,6 @@ namespace Verse
         public override bool Equals(object obj) => obj is IntVec3 other && this == other;
         public override int GetHashCode() => HashCode.Combine(x, y, z);
         public override string ToString() => "(" + x + ", " + y + ", " + z + ")";
-
-        public static IntVec3 FromString(string text)
-        {
-            string[] parts = text.Trim('(', ')', ' ').Split(',');
-            return new IntVec3(int.Parse(parts[0]), int.Parse(parts[1]), int.Parse(parts[2]));
-        }
     }
 
     /// <summary>
@@ -458,10 +450,6 @@ namespace Verse
         public static List<Thing> GetThingList(this IntVec3 c, Map map) => map.thingGrid.ThingsListAt(c);
 
         public static Building GetEdifice(this IntVec3 c, Map map) => c.GetThingList(map).OfType<Building>().FirstOrDefault(b => b.def.passability != Traversability.Standable || b.def.fillPercent > 0f);
-
-        public static Building GetFirstBuilding(this IntVec3 c, Map map) => c.GetThingList(map).OfType<Building>().FirstOrDefault();
-
-        public static bool Walkable(this IntVec3 c, Map map) => c.InBounds(map) && !c.GetThingList(map).Any(t => t.def.passability == Traversability.Impassable);
 
         public static bool Standable(this IntVec3 c, Map map) => c.InBounds(map) && !c.GetThingList(map).Any(t => t.def.passability != Traversability.Standable);
 
@@ -494,12 +482,9 @@ namespace Verse
         public bool HasThing => thingInt != null;
         public bool IsValid => thingInt != null || cellInt.IsValid;
         public IntVec3 Cell => thingInt != null ? thingInt.PositionHeld : cellInt;
-        public Vector3 CenterVector3 => thingInt != null && thingInt.Spawned ? thingInt.DrawPos : Cell.ToVector3Shifted();
 
         public static implicit operator LocalTargetInfo(Thing t) => new LocalTargetInfo(t);
         public static implicit operator LocalTargetInfo(IntVec3 c) => new LocalTargetInfo(c);
-
-        public TargetInfo ToTargetInfo(Map map) => thingInt != null ? new TargetInfo(thingInt) : new TargetInfo(cellInt, map);
 
         public override string ToString() => thingInt != null ? thingInt.LabelShort : cellInt.ToString();
     }
@@ -557,8 +542,6 @@ namespace Verse
 
         public List<Thing> ThingsListAt(IntVec3 c) => c.InBounds(map) ? grid[map.cellIndices.CellToIndex(c)] : new List<Thing>();
 
-        public IEnumerable<Thing> ThingsAt(IntVec3 c) => ThingsListAt(c);
-
         public void Register(Thing t)
         {
             if (t.Position.InBounds(map))
@@ -597,8 +580,6 @@ namespace Verse
         public void Add(Thing t) => AllThings.Add(t);
 
         public void Remove(Thing t) => AllThings.Remove(t);
-
-        public List<Thing> ThingsOfDef(ThingDef def) => AllThings.Where(t => t.def == def).ToList();
 
         public List<Thing> ThingsInGroup(ThingRequestGroup group) => AllThings.Where(t => ThingRequest.ForGroup(group).Accepts(t)).ToList();
     }
@@ -757,8 +738,6 @@ namespace Verse
 
         public void DeRegisterPawn(Pawn p) => pawnsSpawned.Remove(p);
 
-        public List<Pawn> SpawnedPawnsInFaction(Faction faction) => pawnsSpawned.Where(p => p.Faction == faction).ToList();
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public List<Pawn> FreeHumanlikesOfFaction(Faction faction)
         {
@@ -778,7 +757,6 @@ namespace Verse
         public int loadID = -1;
 
         public static Faction OfPlayer => Find.FactionManager.OfPlayer;
-        public static Faction OfMechanoids => Find.FactionManager.FirstFactionOfDef(FactionDefOf.Mechanoid);
 
         public bool IsPlayer => def.isPlayer;
         public string Name => def.LabelCap;
@@ -826,8 +804,6 @@ namespace Verse
             }
             return a.Faction != null && a.Faction.HostileTo(b.Faction);
         }
-
-        public static bool HostileTo(this Thing a, Faction faction) => a?.Faction != null && a.Faction.HostileTo(faction);
     }
 
     public partial struct DamageInfo
@@ -836,28 +812,18 @@ namespace Verse
 
         private DamageDef defInt;
         private float amountInt;
-        private float armorPenetrationInt;
-        private float angleInt;
         private Thing instigatorInt;
-        private ThingDef weaponInt;
 
         public DamageInfo(DamageDef def, float amount, float armorPenetration = 0f, float angle = -1f, Thing instigator = null, BodyPartRecord hitPart = null, ThingDef weapon = null, SourceCategory category = SourceCategory.ThingOrUnknown, Thing intendedTarget = null, bool instigatorGuilty = true, bool spawnFilth = true)
         {
             defInt = def;
             amountInt = amount;
-            armorPenetrationInt = armorPenetration;
-            angleInt = angle;
             instigatorInt = instigator;
-            weaponInt = weapon;
         }
 
         public DamageDef Def => defInt;
         public float Amount => amountInt;
-        public float ArmorPenetrationInt => armorPenetrationInt;
         public Thing Instigator => instigatorInt;
-        public ThingDef Weapon => weaponInt;
-
-        public void SetAmount(float amount) => amountInt = amount;
 
         public override string ToString() => defInt.defName + " " + amountInt;
     }
@@ -964,7 +930,7 @@ namespace Verse
 
         public static IEnumerable<Thing> RadialDistinctThingsAround(IntVec3 center, Map map, float radius, bool useCenter)
         {
-            return RadialCellsAround(center, radius, useCenter).Where(c => c.InBounds(map)).SelectMany(c => c.GetThingList(map).ToList()).Distinct().ToList();
+            return RadialCellsAround(center, radius, useCenter).Where(c => c.InBounds(map)).SelectMany(c => c.GetThingList(map)).Distinct().ToList();
         }
     }
 

@@ -47,8 +47,6 @@ namespace Verse
 
         public int PerceivedPathCostAt(IntVec3 c) => grid[map.cellIndices.CellToIndex(c)];
 
-        public bool WalkableFast(IntVec3 c) => PerceivedPathCostAt(c) < ImpassableCost;
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public int CalculatedCostAt(IntVec3 c, bool perceivedStatic, IntVec3 prevCell, int? baseCostOverride = null)
         {
@@ -190,7 +188,6 @@ namespace Verse
         public readonly List<IntVec3> nodes = new List<IntVec3>();
 
         public bool Found => nodes.Count > 0;
-        public int NodesLeftCount => nodes.Count;
     }
 
     /// <summary>
@@ -328,7 +325,6 @@ namespace Verse.AI
         }
 
         public bool Moving => moving;
-        public LocalTargetInfo Destination => destination;
 
         public bool StartPath(LocalTargetInfo dest, PathEndMode peMode)
         {

@@ -95,17 +95,12 @@ namespace Verse
 
     public static partial class ThingOwnerUtility
     {
-        public static void AppendThingHoldersFromThings(List<IThingHolder> outThingsHolders, IList<Thing> container)
+        public static void AppendThingHoldersFromThings(List<IThingHolder> outThingsHolders, ThingOwner container)
         {
             if (container != null)
             {
-                outThingsHolders.AddRange(container.OfType<IThingHolder>());
+                outThingsHolders.AddRange(container.AllThings.OfType<IThingHolder>());
             }
-        }
-
-        public static void AppendThingHoldersFromThings(List<IThingHolder> outThingsHolders, ThingOwner container)
-        {
-            AppendThingHoldersFromThings(outThingsHolders, container?.AllThings.ToList());
         }
     }
 
@@ -299,7 +294,6 @@ namespace Verse
         }
 
         public Pawn FlyingPawn => innerContainer.AllThings.OfType<Pawn>().FirstOrDefault();
-        public IntVec3 DestinationPos => destCell;
         public override Vector3 DrawPos => Vector3.Lerp(startVec, destCell.ToVector3Shifted(), (float)ticksFlying / ticksFlightTime);
 
         public ThingOwner GetDirectlyHeldThings() => innerContainer;
