@@ -48,9 +48,22 @@ namespace Belritec.Ben10.Example
             return new Host();
         }
 
+        /// <summary>
+        /// A name given at spawn, else a thing on the map by its game name (see <see cref="GameName"/>).
+        /// </summary>
         public Thing Named(string name)
         {
-            return named.TryGetValue(name, out Thing thing) ? thing : null;
+            return named.TryGetValue(name, out Thing thing) ? thing : OnMap.FirstOrDefault(t => string.Equals(GameName(t), name, StringComparison.OrdinalIgnoreCase));
+        }
+
+        private IEnumerable<Thing> OnMap => Map.listerThings.AllThings.Concat(Map.mapPawns.AllPawns).Distinct();
+
+        /// <summary>
+        /// The name commands accept for a thing not named at spawn: a pawn's name, else its ThingID.
+        /// </summary>
+        private static string GameName(Thing thing)
+        {
+            return thing is Pawn pawn ? pawn.LabelShort : thing.ThingID;
         }
 
         /// <summary>
@@ -142,7 +155,7 @@ namespace Belritec.Ben10.Example
                     Show(Thing(w[1]));
                     break;
                 case "map":
-                    Map.listerThings.AllThings.ForEach(t => Print(t.Position + " " + t.LabelShort + " (" + t.def.defName + ")"));
+                    Map.listerThings.AllThings.ForEach(t => Print(t.Position + " " + (named.FirstOrDefault(n => n.Value == t).Key ?? GameName(t)) + ": " + t.LabelShort + " (" + t.def.defName + ")"));
                     break;
                 case "colonists":
                     Print("free colonists: " + PawnsFinder.AllMaps_FreeColonists.Count() + ", on map: " + Map.mapPawns.FreeColonistsSpawnedOrInPlayerEjectablePodsCount);
@@ -229,11 +242,6 @@ namespace Belritec.Ben10.Example
 
             StandInHost.LoadGame(path);
             named.Clear();
-            foreach (Thing thing in Map.listerThings.AllThings.Concat(Map.mapPawns.AllPawns).Distinct())
-            {
-                named[thing is Pawn pawn ? pawn.LabelShort : thing.ThingID] = thing;
-            }
-
             Print("loaded " + file);
         }
 
@@ -253,6 +261,10 @@ namespace Belritec.Ben10.Example
                 Print("  weapon " + (pawn.equipment?.Primary?.def.defName ?? "none") + ", drafted " + (pawn.drafter?.Drafted ?? false));
                 Print("  move speed " + Stat(pawn, StatDefOf.MoveSpeed) + ", melee damage x" + Stat(pawn, StatDefOf.MeleeDamageFactor) + ", incoming damage x" + Stat(pawn, StatDefOf.IncomingDamageFactor));
                 GuiHost.RenderPawn(pawn).ForEach(r => Print("  draw " + r));
+            }
+            else
+            {
+                Print("  work speed x" + Stat(thing, StatDefOf.WorkTableWorkSpeedFactor) + ", research speed x" + Stat(thing, StatDefOf.ResearchSpeedFactor) + ", draw colours " + thing.DrawColor + " " + thing.DrawColorTwo);
             }
 
             string inspect = thing.GetInspectString();

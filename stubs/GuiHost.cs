@@ -28,9 +28,17 @@ namespace Verse
             return window == null ? new List<string>() : ToText(Find.WindowStack.DrawWindow(window));
         }
 
+        /// <summary>
+        /// Closes the top window after one more pass applies the input still queued for it.
+        /// </summary>
         public static bool CloseTopWindow()
         {
             Window window = TopWindow;
+            if (window != null && GuiRecorder.HasPendingInput)
+            {
+                Find.WindowStack.DrawWindow(window);
+            }
+
             window?.Close();
             return window != null;
         }
