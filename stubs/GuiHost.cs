@@ -34,9 +34,9 @@ namespace Verse
         public static bool CloseTopWindow()
         {
             Window window = TopWindow;
-            if (window != null && GuiRecorder.HasPendingInput)
+            if (GuiRecorder.HasPendingInput)
             {
-                Find.WindowStack.DrawWindow(window);
+                DrawTopWindow();
             }
 
             window?.Close();
