@@ -316,7 +316,7 @@ namespace Belritec.Ben10
 
         /// <summary>
         /// Lazily yields only controllers that are still living player colonists, not held by
-        /// another faction, and whose target still exists on some map. Controllers that are
+        /// another faction, and whose target still exists, alive, on some map. Controllers that are
         /// despawned while stored still qualify.
         /// </summary>
         public IEnumerable<Pawn> GetActiveMergeControllers()
@@ -713,9 +713,9 @@ namespace Belritec.Ben10
                     continue;
                 }
 
-                // If the target is gone or off every map, the pawn is respawned and the target is
-                // not redrawn. NotifyMergePowerStateChanged ignores a null target.
-                if (state.Target == null || state.Target.Destroyed || state.Target.MapHeld == null)
+                // If the target is gone, dead or off every map, the pawn is respawned and the target
+                // is not redrawn. NotifyMergePowerStateChanged ignores a null target.
+                if (state.Target == null || state.Target.Destroyed || state.Target.MapHeld == null || (state.Target is Pawn deadTarget && deadTarget.Dead))
                 {
                     activeMerges.RemoveAt(i);
                     RespawnController(state);
@@ -977,7 +977,7 @@ namespace Belritec.Ben10
 
         private static bool HasValidActiveMergeState(UpgradeMergeState state)
         {
-            return state?.Target != null && !state.Target.Destroyed && state.Target.MapHeld != null;
+            return state?.Target != null && !state.Target.Destroyed && state.Target.MapHeld != null && !(state.Target is Pawn targetPawn && targetPawn.Dead);
         }
 
         private static void NotifyColonistBarDirty()

@@ -64,5 +64,17 @@ namespace Belritec.Ben10.Tests
             game.Run("click Mech \"Release Hijack\"", "tick 2");
             Assert.NotEqual(Faction.OfPlayer, mech.Faction);
         }
+
+        [Fact]
+        public void KilledMergedMechEndsTheMerge()
+        {
+            var game = new Scenario();
+            game.Bonded("Ben", "10,10");
+            game.TransformInto("Ben", "Upgrade");
+            game.Run("spawn Mech_Lancer Mech 11,10 hostile", "click Ben \"Merge with technology\"", "target Mech", "tick 90", "damage Mech Blunt 500", "tick 2");
+            Assert.True(game.Named<Pawn>("Mech").Dead);
+            Assert.True(game.Named<Pawn>("Ben").Spawned);
+            Assert.DoesNotContain(game.Run("tick 96"), r => r.Contains("EMPBurst"));
+        }
     }
 }
