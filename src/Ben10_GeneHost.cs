@@ -1,11 +1,11 @@
 /*
  * Records and rebuilds a pawn's Biotech genetic state around a transformation. Capture stores gene
  * defNames, the xenotype defName, the custom xenotype name and the hybrid flag in a saveable
- * snapshot. ApplyXenotype swaps in a form's xenotype, and Restore rebuilds xenogenes and the
- * xenotype from the snapshot by looking up defNames, so names whose defs no longer exist are
- * skipped. Private tracker members are found by reflection once at type load, and each use
- * tolerates a member that was not found. Each successful change ends in FinalizeGeneChange, so
- * needs, skin colour and graphics catch up with the new genes.
+ * snapshot. ApplyXenotype swaps in a form's xenotype, and Restore rebuilds xenogenes, endogenes,
+ * the xenotype, its custom name and the hybrid flag from the snapshot by looking up defNames, so
+ * names whose defs no longer exist are skipped. Private tracker members are found by reflection
+ * once at type load, and each use tolerates a member that was not found. Each successful change
+ * ends in FinalizeGeneChange, so needs, skin colour and graphics catch up with the new genes.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -158,6 +158,15 @@ namespace Belritec.Ben10
             }
 
             RestoreGenes(tracker, snapshot.xenogeneDefNames, true);
+            // Endogenes are rebuilt from the snapshot too, so those an inheritable form xenotype
+            // added are gone, and the custom xenotype name and hybrid flag are put back.
+            foreach (Gene gene in tracker.Endogenes.ToList())
+            {
+                tracker.RemoveGene(gene);
+            }
+
+            RestoreGenes(tracker, snapshot.endogeneDefNames, false);
+            RestoreTrackerState(tracker, tracker.Xenotype, snapshot.xenotypeName, snapshot.hybrid);
             FinalizeGeneChange(pawn);
             return true;
         }

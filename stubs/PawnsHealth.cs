@@ -577,6 +577,13 @@ namespace RimWorld
             return gene;
         }
 
+        public void RemoveGene(Gene gene)
+        {
+            endogenes.Remove(gene);
+            xenogenes.Remove(gene);
+            Notify_GenesChanged(gene.def);
+        }
+
         public void ClearXenogenes()
         {
             xenogenes.Clear();

@@ -1,5 +1,6 @@
 // Jobs 4 to 8: the meteorite, bonding, the dial, the transformation cycle and the transformed look.
 using System.Linq;
+using System.Reflection;
 using Belritec.Ben10;
 using RimWorld;
 using Verse;
@@ -60,6 +61,8 @@ namespace Belritec.Ben10.Tests
             var game = new Scenario();
             Pawn ben = game.Bonded("Ben", "10,10");
             game.Run("give Ben Gun_Revolver", "draft Ben on");
+            var xenotypeName = typeof(Pawn_GeneTracker).GetField("xenotypeName", BindingFlags.NonPublic | BindingFlags.Instance);
+            xenotypeName.SetValue(ben.genes, "Ben's own");
             game.TransformInto("Ben", "Four Arms");
             Assert.Equal("Belritec_Xenotype_FourArms", ben.genes.Xenotype.defName);
             Assert.Null(ben.equipment.Primary);
@@ -70,6 +73,7 @@ namespace Belritec.Ben10.Tests
             Assert.Contains(output, line => line.Contains("Belritec_Ben10_OutOfTime"));
             Assert.False(TransformationUtility.IsTransformed(ben));
             Assert.Equal("Baseliner", ben.genes.Xenotype.defName);
+            Assert.Equal("Ben's own", xenotypeName.GetValue(ben.genes));
             Assert.Equal("Gun_Revolver", ben.equipment.Primary?.def.defName);
             Assert.True(ben.Drafted);
             Assert.Empty(ben.abilities.AllAbilitiesForReading);
