@@ -715,7 +715,7 @@ namespace Belritec.Ben10
 
                 // If the target is gone, dead or off every map, the pawn is respawned and the target
                 // is not redrawn. NotifyMergePowerStateChanged ignores a null target.
-                if (state.Target == null || state.Target.Destroyed || state.Target.MapHeld == null || (state.Target is Pawn deadTarget && deadTarget.Dead))
+                if (!HasValidActiveMergeState(state))
                 {
                     activeMerges.RemoveAt(i);
                     RespawnController(state);
