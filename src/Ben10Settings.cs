@@ -21,8 +21,8 @@ public sealed class Ben10Settings : ModSettings
     /// Saved by def name. EnsureTuningEntries recreates either list if loading leaves it null, and
     /// prunes entries for defs that are no longer loaded.
     /// </summary>
-    private List<Ben10FormTuning> formTunings = new List<Ben10FormTuning> { };
-    private List<Ben10AbilityTuning> abilityTunings = new List<Ben10AbilityTuning> { };
+    private List<Ben10FormTuning> formTunings = new List<Ben10FormTuning>();
+    private List<Ben10AbilityTuning> abilityTunings = new List<Ben10AbilityTuning>();
     public int hijackCap = 3;
     public bool unlimitedHijackCap;
     public float masterSoundVolume = 1f;
@@ -342,18 +342,15 @@ public sealed class Ben10Settings : ModSettings
             return;
         }
 
-        if (forms != null)
+        var validFormNames = new HashSet<string>(forms.Where(form => form != null && !form.IsAlienXForm).Select(form => form.defName));
+        this.formTunings.RemoveAll(entry => entry == null || entry.defName.NullOrEmpty() || !validFormNames.Contains(entry.defName));
+        // New form entries are appended in uiOrder, so a fresh list follows the UI order of the
+        // forms; ability entries below are appended by label.
+        foreach (var form in forms.Where(form => form != null && !form.IsAlienXForm).OrderBy(form => form.uiOrder))
         {
-            var validFormNames = new HashSet<string>(forms.Where(form => form != null && !form.IsAlienXForm).Select(form => form.defName));
-            this.formTunings.RemoveAll(entry => entry == null || entry.defName.NullOrEmpty() || !validFormNames.Contains(entry.defName));
-            // New form entries are appended in uiOrder, so a fresh list follows the UI order of
-            // the forms; ability entries below are appended by label.
-            foreach (var form in forms.Where(form => form != null && !form.IsAlienXForm).OrderBy(form => form.uiOrder))
+            if (this.GetFormTuningInternal(form.defName) == null)
             {
-                if (this.GetFormTuningInternal(form.defName) == null)
-                {
-                    this.formTunings.Add(new Ben10FormTuning(form.defName));
-                }
+                this.formTunings.Add(new Ben10FormTuning(form.defName));
             }
         }
 
