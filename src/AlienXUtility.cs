@@ -168,7 +168,7 @@ namespace Belritec.Ben10
                 icon = CommandIcon,
                 action = delegate
                 {
-                    AlienXUtility.BeginEraseTarget(pawn);
+                    BeginEraseTarget(pawn);
                 },
             };
             // Any aggressive mental state also counts as a mental state, so the ternary is needed
@@ -186,7 +186,7 @@ namespace Belritec.Ben10
                 icon = CommandIcon,
                 action = delegate
                 {
-                    AlienXUtility.EraseAll(pawn);
+                    EraseAll(pawn);
                 },
             };
             if (pawn.Drafted || pawn.InMentalState || pawn.Downed || pawn.InAggroMentalState)
@@ -202,7 +202,7 @@ namespace Belritec.Ben10
                 icon = CommandIcon,
                 action = delegate
                 {
-                    AlienXUtility.BeginReviveTarget(pawn);
+                    BeginReviveTarget(pawn);
                 },
             };
             if (pawn.Drafted || pawn.InMentalState || pawn.Downed || pawn.InAggroMentalState)
@@ -218,7 +218,7 @@ namespace Belritec.Ben10
                 icon = CommandIcon,
                 action = delegate
                 {
-                    AlienXUtility.ReviveAll(pawn);
+                    ReviveAll(pawn);
                 },
             };
             if (pawn.Drafted || pawn.InMentalState || pawn.Downed || pawn.InAggroMentalState)
@@ -237,7 +237,7 @@ namespace Belritec.Ben10
                 isActive = () => transformation.TimeStopActive,
                 toggleAction = delegate
                 {
-                    AlienXUtility.SetTimeStopActive(pawn, transformation, !transformation.TimeStopActive);
+                    SetTimeStopActive(pawn, transformation, !transformation.TimeStopActive);
                 },
             };
             if (pawn.Drafted || pawn.InMentalState || pawn.Downed || pawn.InAggroMentalState)
@@ -254,7 +254,7 @@ namespace Belritec.Ben10
                 isActive = () => transformation.CreateModeActive,
                 toggleAction = delegate
                 {
-                    AlienXUtility.SetCreateModeActive(pawn, transformation, !transformation.CreateModeActive);
+                    SetCreateModeActive(pawn, transformation, !transformation.CreateModeActive);
                 },
             };
             if (pawn.Drafted || pawn.InMentalState || pawn.Downed || pawn.InAggroMentalState)
@@ -714,11 +714,11 @@ namespace Belritec.Ben10
 
             if (CreateModeUsers.Count == 0)
             {
-                previousGodModeState = Verse.DebugSettings.godMode;
+                previousGodModeState = DebugSettings.godMode;
             }
 
             CreateModeUsers.Add(pawn.thingIDNumber);
-            Verse.DebugSettings.godMode = true;
+            DebugSettings.godMode = true;
         }
 
         /// <summary>
@@ -734,13 +734,13 @@ namespace Belritec.Ben10
 
             if (CreateModeUsers.Count > 0)
             {
-                Verse.DebugSettings.godMode = true;
+                DebugSettings.godMode = true;
                 return;
             }
 
             if (previousGodModeState.HasValue)
             {
-                Verse.DebugSettings.godMode = previousGodModeState.Value;
+                DebugSettings.godMode = previousGodModeState.Value;
                 previousGodModeState = null;
             }
         }

@@ -96,8 +96,7 @@ namespace Belritec.Ben10
                 // destroy the projectile itself.
                 int damage = Ben10TuningUtility.ScaleDamage(def.projectile.GetDamageAmount(Launcher));
                 float ap = def.projectile.GetArmorPenetration(Launcher);
-                DamageInfo prime = new DamageInfo(def.projectile.damageDef, damage, ap, -1f, Launcher);
-                target.TakeDamage(prime);
+                target.TakeDamage(new DamageInfo(def.projectile.damageDef, damage, ap, -1f, Launcher));
             }
 
             if (Map != null)
@@ -140,8 +139,7 @@ namespace Belritec.Ben10
             {
                 int damage = Ben10TuningUtility.ScaleDamage(def.projectile.GetDamageAmount(Launcher));
                 float ap = def.projectile.GetArmorPenetration(Launcher);
-                DamageInfo prime = new DamageInfo(def.projectile.damageDef, damage, ap, -1f, Launcher);
-                target.TakeDamage(prime);
+                target.TakeDamage(new DamageInfo(def.projectile.damageDef, damage, ap, -1f, Launcher));
                 if (target is Pawn pawn)
                 {
                     // Only pawns are stunned; the scaled base of 45 ticks is checked because a

@@ -3,7 +3,6 @@
  * height of a settings page by adding a fixed height for each kind of row.
  */
 using HarmonyLib;
-using Belritec.Ben10;
 using RimWorld;
 using RimWorld.Planet;
 using UnityEngine;

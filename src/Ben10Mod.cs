@@ -164,7 +164,7 @@ namespace Belritec.Ben10
         {
             // A 200-pixel floor stops a very narrow window from being measured as one huge column
             // of wrapped text.
-            float orderedContentWidth = Mathf.Max(200f, contentWidth);
+            float measuredWidth = Mathf.Max(200f, contentWidth);
             GameFont oldFont = Text.Font;
             bool oldWordWrap = Text.WordWrap;
             Text.Font = GameFont.Small;
@@ -172,7 +172,7 @@ namespace Belritec.Ben10
 
             try
             {
-                var measure = new SettingsHeightBuilder(orderedContentWidth);
+                var measure = new SettingsHeightBuilder(measuredWidth);
                 MeasureUsageSection(measure);
                 MeasureAudioSection(measure);
                 MeasureCoreSection(measure);
@@ -649,7 +649,7 @@ namespace Belritec.Ben10
                 return;
             }
 
-            measure.Label((string)form.LabelCap);
+            measure.Label(form.LabelCap);
             if (!form.description.NullOrEmpty())
             {
                 measure.Label(form.description);

@@ -68,8 +68,7 @@ namespace Belritec.Ben10
                 return;
             }
 
-            var activeControllers = manager.GetActiveMergeControllers();
-            foreach (Pawn activeController in activeControllers)
+            foreach (Pawn activeController in manager.GetActiveMergeControllers())
             {
                 if (!pawns.Contains(activeController))
                 {
@@ -87,8 +86,7 @@ namespace Belritec.Ben10
             if (pawns == null || map == null || manager == null)
                 return;
 
-            var activeControllers = manager.GetActiveMergeControllersOnMap(map);
-            foreach (var controller in activeControllers)
+            foreach (var controller in manager.GetActiveMergeControllersOnMap(map))
             {
                 if (pawns.Contains(controller))
                     continue;
@@ -106,8 +104,7 @@ namespace Belritec.Ben10
                 return 0;
 
             int count = 0;
-            var activeControllers = manager.GetActiveMergeControllersOnMap(map);
-            foreach (var controller in activeControllers)
+            foreach (var controller in manager.GetActiveMergeControllersOnMap(map))
             {
                 if (controller != null)
                     count++;
@@ -129,8 +126,7 @@ namespace Belritec.Ben10
                 return false;
             }
 
-            var activeControllers = manager.GetActiveMergeControllers();
-            foreach (Pawn activeController in activeControllers)
+            foreach (Pawn activeController in manager.GetActiveMergeControllers())
             {
                 if (activeController != null)
                 {

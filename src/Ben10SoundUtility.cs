@@ -17,7 +17,7 @@ internal static class Ben10SoundUtility
     /// <summary>
     /// The key is the sound def name, then "#", then the sub-sound index.
     /// </summary>
-    private static readonly Dictionary<string, FloatRange> BaseVolumeRanges = new Dictionary<string, FloatRange> { };
+    private static readonly Dictionary<string, FloatRange> BaseVolumeRanges = new Dictionary<string, FloatRange>();
 
     public static void ApplySettings()
     {

@@ -65,7 +65,7 @@ namespace Belritec.Ben10
     }
 
     // ===== 选择面板补丁 =====
-    [HarmonyPatch(typeof(RimWorld.ColonistBarColonistDrawer), nameof(RimWorld.ColonistBarColonistDrawer.HandleClicks))]
+    [HarmonyPatch(typeof(ColonistBarColonistDrawer), nameof(ColonistBarColonistDrawer.HandleClicks))]
     public static class Patch_ColonistBarColonistDrawer_HandleClicks
     {
         /// <summary>
@@ -723,20 +723,18 @@ namespace Belritec.Ben10
                 ? TransformationUtility.GetActiveTransformation(Pawn)
                 : null;
 
-            Command_Action selectorAction = new Command_Action
+            yield return new Command_Action
             {
-                defaultLabel = (string)"Belritec_Ben10_OpenOmnitrix".Translate(),
+                defaultLabel = "Belritec_Ben10_OpenOmnitrix".Translate(),
                 defaultDesc = BuildSelectorDescription(isTransformed, isOnCooldown, transformation),
                 icon = OmnitrixSelectorTextures.GetOmnitrixCommandIcon(isOnCooldown),
                 action = OpenSelectorDialog
             };
-            yield return selectorAction;
 
             FormDef formDef = transformation?.ActiveForm;
             if (isTransformed && formDef == Ben10DefOf.Belritec_Form_Diamondhead)
             {
-                Command_Action wallCommand = DiamondheadWallUtility.CreateWallCommand(Pawn, transformation);
-                yield return wallCommand;
+                yield return DiamondheadWallUtility.CreateWallCommand(Pawn, transformation);
             }
 
             if (isTransformed && transformation?.ActiveForm?.IsAlienXForm == true)

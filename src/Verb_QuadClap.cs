@@ -18,7 +18,7 @@ namespace Belritec.Ben10
         /// Used as the radius of a full circle around the caster; the direction toward the target
         /// plays no part in the search.
         /// </summary>
-        private const float ConeRadius = 5.9f;
+        private const float Radius = 5.9f;
         private const int Damage = 14;
         private const int StunTicks = 90;
 
@@ -30,7 +30,7 @@ namespace Belritec.Ben10
                 return false;
             }
 
-            float radius = Ben10TuningUtility.ScaleArea(ConeRadius);
+            float radius = Ben10TuningUtility.ScaleArea(Radius);
             int scaledDamage = Ben10TuningUtility.ScaleDamage(Damage);
             int scaledStunTicks = Ben10TuningUtility.ScaleStunTicks(StunTicks);
             List<Pawn> pawnsToHit = new List<Pawn>();
