@@ -962,7 +962,7 @@ namespace Belritec.Ben10
             Event current = Event.current;
             // Event.current can be null outside GUI processing; clickCount of 2 or more catches
             // double and later clicks.
-            if ((current != null)
+            if (current != null
                 && current.type == EventType.MouseDown
                 && current.button == 0
                 && current.clickCount >= 2

@@ -32,7 +32,7 @@ namespace Belritec.Ben10
         {
             this.pawn = pawn;
             // Falls back to a fixed label when the ability def is missing or has a null label.
-            defaultLabel = (Ben10DefOf.Belritec_Ability_CrystalWall?.label) ?? "Crystal Wall";
+            defaultLabel = Ben10DefOf.Belritec_Ability_CrystalWall?.label ?? "Crystal Wall";
             defaultDesc = "Click a start cell, then an end cell, to raise a straight temporary crystal wall segment.";
             icon = DiamondheadWallUtility.GetWallIcon();
             useMouseIcon = true;

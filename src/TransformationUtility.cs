@@ -320,7 +320,7 @@ namespace Belritec.Ben10
 
             var settings = Ben10Mod.Settings;
             // Uses the settings scale when settings exist, else the form's drawScale, else 1.
-            float scale = ((settings != null ? settings.GetFormDrawScale(form) : form?.drawScale) ?? 1f);
+            float scale = (settings != null ? settings.GetFormDrawScale(form) : form?.drawScale) ?? 1f;
             // Example: a scale of 1 gives 2.4; a scale of 0.5 gives 1.2, which is raised to the
             // 1.8 floor.
             float flashScale = Mathf.Max(1.8f, scale * 2.4f);
